@@ -125,7 +125,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Reload() { Navigate(Source); }
 
-        /// <summary>window.open from the page: the popup, if the handler hands one over, loads the uri.</summary>
+        // What the page or the runtime does by itself: window.open, window.close, a process exit.
         public void OpenWindow(string uri, uint width, uint height)
         {
             var e = new CoreWebView2NewWindowRequestedEventArgs { Uri = uri, WindowFeatures = new CoreWebView2WindowFeatures { Width = width, Height = height } };
@@ -134,10 +134,8 @@ namespace Microsoft.Web.WebView2.Core
             if (e.Deferral == null) e.Completed();
         }
 
-        /// <summary>window.close from the page.</summary>
         public void CloseWindow() { WindowCloseRequested?.Invoke(this, null); }
 
-        /// <summary>A browser process of this view ended or hung.</summary>
         public void FailProcess(CoreWebView2ProcessFailedKind kind)
         {
             bool hung = kind == CoreWebView2ProcessFailedKind.RenderProcessUnresponsive;
