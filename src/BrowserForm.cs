@@ -200,6 +200,6 @@ namespace ZalsaTra
             "a{display:inline-block;background:#4f46e5;color:#fff;text-decoration:none;padding:10px 22px;border-radius:8px;font-weight:600}" +
             "</style></head><body><div class='c'><h1>Can&rsquo;t reach ZalsaTra</h1>" +
             "<p>Check your internet connection and try again.</p>" +
-            "<a href='https://app.learnbridge.example/'>Retry</a></div></body></html>";
+            "<a href='" + RemoteUrl + "'>Retry</a></div></body></html>";
     }
 }
